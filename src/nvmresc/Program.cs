@@ -386,7 +386,7 @@ namespace nvmfontc
 					ImageCompiler objIC = new ImageCompiler();
 					if (genDefinesFile)
 					{
-						objIC.DefinesFile = new FileInfo(outputFile).DirectoryName + "\\AGF_resources.c";
+						objIC.DefinesFile = Path.Combine(new FileInfo(outputFile).DirectoryName, "AGF_resources.c");
 					}
 					objIC.DirPrefix = strDirPrefix; 
 					objIC.Compile(configFile, outputFile);
