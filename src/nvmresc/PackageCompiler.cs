@@ -57,25 +57,30 @@ namespace nvmfontc
 			int iNextId = 0x31;
 			for (int i = 0; i < lstIds.Count; i++)
 			{
-				while (lstIds[i] < 0 && lstIds.Contains(iNextId))
-					iNextId++;
 				if (lstIds[i] < 0)
+				{
+					while (lstIds.Contains(iNextId))
+						iNextId++;
 					lstIds[i] = iNextId;
+				}
 			}
 
 			List<byte[]> lstDesc = new List<byte[]>();
 			foreach (int[] arrEntry in lstEntries)
 				lstDesc.Add(new byte[] { (byte)arrEntry[0], (byte)arrEntry[1], (byte)lstIds[arrEntry[2]] });
 
+			List<byte[]> lstData = lstFiles.ConvertAll(File.ReadAllBytes);
+			lstData.Add(DescrCompiler.GetDescriptor(0x02, lstDesc));
+			lstIds.Add(0xFE);
+
 			using (BinaryWriter bw = new BinaryWriter(File.Create(outputFile)))
 			{
-				bw.Write((byte)(lstFiles.Count + 1));
-				for (int i = 0; i <= lstFiles.Count; i++)
+				bw.Write((byte)lstData.Count);
+				for (int i = 0; i < lstData.Count; i++)
 				{
-					byte[] arrData = i < lstFiles.Count ? File.ReadAllBytes(lstFiles[i]) : DescrCompiler.GetDescriptor(0x02, lstDesc);
-					bw.Write((byte)(i < lstFiles.Count ? lstIds[i] : 0xFE));
-					bw.Write((uint)arrData.Length);
-					bw.Write(arrData);
+					bw.Write((byte)lstIds[i]);
+					bw.Write((uint)lstData[i].Length);
+					bw.Write(lstData[i]);
 				}
 			}
 			return 0;
