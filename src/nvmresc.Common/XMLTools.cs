@@ -6,7 +6,7 @@ namespace nvmfontc
 	{
 		public static string RemoveLastPath(string cPath, char cDelimiter)
 		{
-			int i = cPath.LastIndexOf(cDelimiter, cPath.Length-2, cPath.Length-1);
+			int i = cPath.LastIndexOf(cDelimiter, Math.Max(cPath.Length-2, 0), cPath.Length-1);
 			if (i >= 0)
 			{
 				return cPath.Substring(0, i+1);

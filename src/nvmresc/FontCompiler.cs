@@ -84,7 +84,7 @@ namespace nvmfontc
 					objBmp.Save(BmpFontFile, ImageFormat.Bmp);
 				}
 			}
-			else if (BmpFontFile != null)
+			else if (BmpFontFile != null && UseBmpToIntegrateFont != 0)
 			{
 				using (Bitmap objBmp = new Bitmap(BmpFontFile))
 				{

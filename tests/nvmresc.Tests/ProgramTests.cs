@@ -70,6 +70,19 @@ namespace nvmfontc.Tests
 			Assert.All(arrFont.Skip(18).Take(12), b => Assert.Equal(0, b));
 			Assert.Equal(new byte[] { 7, 10, 16, 2, 0 }, arrFont.Skip(30).Take(5));
 			Assert.Equal(35 + 2 * 32, arrFont.Length);
+			// a config named by one letter in the current directory
+			File.Copy(strConfig, strDir + "r");
+			string strCwd = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = strDir;
+			try
+			{
+				Assert.Equal(0, Run("-font", "-c", "r", "-o", "r.bin"));
+			}
+			finally
+			{
+				Environment.CurrentDirectory = strCwd;
+			}
+			Assert.Equal(arrFont, File.ReadAllBytes(strDir + "r.bin"));
 		}
 
 		[Fact]
