@@ -404,8 +404,8 @@ namespace nvmfontc
 
                 else if (iKind == 5)
                 {
-                    PackageCompiler objDC = new PackageCompiler();
-                    int iRet = objDC.Compile(configFile, outputFile);
+                    PackageCompiler objPC = new PackageCompiler();
+                    int iRet = objPC.Compile(configFile, outputFile);
                     if (iRet < 0)
                         return iRet;
                     else
